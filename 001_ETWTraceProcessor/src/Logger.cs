@@ -1,0 +1,94 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+
+namespace ETWTraceProcessor
+{
+    public class Logger
+    {
+        private static string _logFilePath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+            "Obrotro",
+            "Logs",
+            "AOTListenerService");
+
+        private static string mLogFilePath;
+        private static bool _isVerboseLoggingEnabled = false;
+
+        private const string TraceListener = "IncidentLog";
+
+        private const string LogFileName = "AOTListenerService.log";
+
+        public static void Init(bool isVerboseLoggingEnabled = false)
+        {
+            if (!Directory.Exists(_logFilePath))
+            {
+                Directory.CreateDirectory(_logFilePath);
+            }
+
+            Trace.Listeners.Add(new TextWriterTraceListener(GetLogFilePath(), TraceListener));
+
+            _isVerboseLoggingEnabled = isVerboseLoggingEnabled;
+            Logging.IncidentLog.Start();
+        }
+
+        public static void LogInfo(string message)
+        {
+            var methodName = MethodBase.GetCurrentMethod().Name;
+            Logging.IncidentLog.AddInfo(methodName, message);
+        }
+
+        public static void LogError(string message)
+        {
+            var methodName = MethodBase.GetCurrentMethod().Name;
+            Logging.IncidentLog.AddError(methodName, message);
+        }
+
+        public static void LogWarning(string message)
+        {
+            var methodName = MethodBase.GetCurrentMethod().Name;
+            Logging.IncidentLog.AddWarning(methodName, message);
+        }
+
+        public static void LogVerbose(string message)
+        {
+            if (!_isVerboseLoggingEnabled)
+            {
+                return;
+            }
+            var methodName = MethodBase.GetCurrentMethod().Name;
+            Logging.IncidentLog.AddVerbose(methodName, message);
+        }
+
+        public static void Dispose()
+        {
+            Logging.IncidentLog.Stop();
+            Trace.Listeners.Remove(TraceListener);
+        }
+
+        private static string GetLogFilePath()
+        {
+            if (string.IsNullOrEmpty(mLogFilePath))
+            {
+                mLogFilePath = Path.Combine(_logFilePath, LogFileName);
+
+                var fileInfo = new FileInfo(mLogFilePath);
+                // If the file size exceeds 5MB (5 * 1024 * 1024 bytes), rename and create a new file
+                if (File.Exists(mLogFilePath) && fileInfo.Length > 5 * 1024 * 1024)
+                {
+                    // Delete existing old files
+                    var oldFiles = Directory.GetFiles(_logFilePath, "*.old");
+                    foreach (var file in oldFiles)
+                    {
+                        File.Delete(file);
+                    }
+
+                    File.Move(mLogFilePath, $"{mLogFilePath}.old");
+                }
+            }
+
+            return mLogFilePath;
+        }
+    }
+}
