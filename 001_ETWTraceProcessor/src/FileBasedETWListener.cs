@@ -137,6 +137,16 @@ namespace ETWTraceProcessor
         {
             try
             {
+                // A first pass counts the file's events, so that progress has a total to divide by
+                _totalEvents = 0;
+                _eventsProcessed = 0;
+                await ProcessTracesAsync(new EtwNativeMethods.EVENT_TRACE_LOGFILE
+                {
+                    LogFileName = etlFilePath,
+                    ProcessTraceMode = EtwConstants.PROCESS_TRACE_MODE_EVENT_RECORD,
+                    EventCallback = (IntPtr pEvent) => _totalEvents++
+                }, cancellationToken);
+
                 // Setup logfile structure for ETL file
                 var logfile = new EtwNativeMethods.EVENT_TRACE_LOGFILE
                 {
@@ -157,6 +167,12 @@ namespace ETWTraceProcessor
                 }
                 throw;
             }
+        }
+
+        protected override void EventCallback(IntPtr pEventRecord)
+        {
+            base.EventCallback(pEventRecord);
+            ReportProgress();
         }
 
         private void ReportProgress()

@@ -101,6 +101,18 @@ namespace ETWTraceProcessor.Parser
                     decodedEvt.Comment = metadataParser.Comment;
                 }
             }
+            else
+            {
+                // Without metadata, the message may end in "[ file(line): function ]"
+                var match = s_pvsCdfNet.Match(decodedEvt.Message);
+                if (match.Success)
+                {
+                    decodedEvt.Message = match.Groups["message"].Value.TrimEnd();
+                    decodedEvt.SourceFile = match.Groups["sourcefile"].Value;
+                    decodedEvt.LineNumber = Convert.ToInt32(match.Groups["linenumber"].Value);
+                    decodedEvt.FunctionName = match.Groups["functionname"].Value.TrimEnd();
+                }
+            }
 
             return decodedEvt;
         }
