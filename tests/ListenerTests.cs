@@ -79,6 +79,10 @@ namespace Tests
                 await Assert.ThrowsAsync<OperationCanceledException>(() => listener.StartListeningAsync(cancellation.Token));
                 Assert.Equal(new[] { "wanted" }, messages);
             }
+
+            // Without a configuration the session starts with the defaults and no providers
+            using var quiet = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+            await Assert.ThrowsAsync<OperationCanceledException>(() => new RealTimeEtwListener(null).StartListeningAsync(quiet.Token));
         }
     }
 }

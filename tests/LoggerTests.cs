@@ -30,10 +30,10 @@ namespace Tests
 
             Assert.Equal(5 * 1024 * 1024 + 1, new FileInfo(path + ".old").Length);
             var log = File.ReadAllText(path);
-            Assert.Contains($"INFO LogInfo: info {id}", log);
-            Assert.Contains($"ERROR LogError: error {id}", log);
-            Assert.Contains($"WARNING LogWarning: warning {id}", log);
-            Assert.Contains($"VERBOSE LogVerbose: verbose {id}", log);
+            Assert.Contains($"INFO {nameof(LogsEachLevelVerboseOnlyWhenOnAndMovesALargeFileAside)}: info {id}", log);
+            Assert.Contains($"ERROR {nameof(LogsEachLevelVerboseOnlyWhenOnAndMovesALargeFileAside)}: error {id}", log);
+            Assert.Contains($"WARNING {nameof(LogsEachLevelVerboseOnlyWhenOnAndMovesALargeFileAside)}: warning {id}", log);
+            Assert.Contains($"VERBOSE {nameof(LogsEachLevelVerboseOnlyWhenOnAndMovesALargeFileAside)}: verbose {id}", log);
             Assert.DoesNotContain($"hidden {id}", log);
         }
     }

@@ -44,6 +44,7 @@ namespace ETWTraceProcessor
             [FieldOffset(16)] public long EndTime;
             [FieldOffset(36)] public uint BuffersWritten;
             [FieldOffset(44)] public uint PointerSize;
+            [FieldOffset(48)] public uint EventsLost;
             [FieldOffset(264)] public long StartTime;
             [FieldOffset(276)] public uint BuffersLost;
         }

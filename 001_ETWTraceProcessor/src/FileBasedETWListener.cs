@@ -115,7 +115,7 @@ namespace ETWTraceProcessor
                     summary.Duration = summary.EndTime - summary.StartTime;
                     summary.BufferSize = logfile.LogfileHeader.BufferSize;
                     summary.NumberOfBuffers = logfile.LogfileHeader.BuffersWritten;
-                    summary.EventsLost = logfile.LogfileHeader.BuffersLost;
+                    summary.EventsLost = logfile.LogfileHeader.EventsLost;
                     summary.PointerSize = logfile.LogfileHeader.PointerSize;
                     summary.ProcessorCount = logfile.LogfileHeader.NumberOfProcessors;
                     summary.IsKernelTrace = logfile.IsKernelTrace != 0;

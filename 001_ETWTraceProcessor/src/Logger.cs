@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace ETWTraceProcessor
 {
@@ -33,38 +33,38 @@ namespace ETWTraceProcessor
             Logging.IncidentLog.Start();
         }
 
-        public static void LogInfo(string message)
+        public static void LogInfo(string message, [CallerMemberName] string methodName = "")
         {
-            var methodName = MethodBase.GetCurrentMethod().Name;
             Logging.IncidentLog.AddInfo(methodName, message);
         }
 
-        public static void LogError(string message)
+        public static void LogError(string message, [CallerMemberName] string methodName = "")
         {
-            var methodName = MethodBase.GetCurrentMethod().Name;
             Logging.IncidentLog.AddError(methodName, message);
         }
 
-        public static void LogWarning(string message)
+        public static void LogWarning(string message, [CallerMemberName] string methodName = "")
         {
-            var methodName = MethodBase.GetCurrentMethod().Name;
             Logging.IncidentLog.AddWarning(methodName, message);
         }
 
-        public static void LogVerbose(string message)
+        public static void LogVerbose(string message, [CallerMemberName] string methodName = "")
         {
             if (!_isVerboseLoggingEnabled)
             {
                 return;
             }
-            var methodName = MethodBase.GetCurrentMethod().Name;
             Logging.IncidentLog.AddVerbose(methodName, message);
         }
 
         public static void Dispose()
         {
             Logging.IncidentLog.Stop();
-            Trace.Listeners.Remove(TraceListener);
+            while (Trace.Listeners[TraceListener] is TraceListener listener)
+            {
+                Trace.Listeners.Remove(listener);
+                listener.Close();
+            }
         }
 
         private static string GetLogFilePath()

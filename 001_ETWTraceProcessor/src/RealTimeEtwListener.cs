@@ -20,7 +20,7 @@ namespace ETWTraceProcessor
         public RealTimeEtwListener(EventHandler<EtwEventArgs> onEtwEventReceived, EtwConfiguration configuration = null)
             : base(onEtwEventReceived)
         {
-            _configuration = configuration;
+            _configuration = configuration ?? new EtwConfiguration();
         }
 
         public override async Task StartListeningAsync(CancellationToken cancellationToken)
