@@ -12,7 +12,7 @@ namespace Tests
         [Fact]
         public void LogsEachLevelVerboseOnlyWhenOnAndMovesALargeFileAside()
         {
-            var folder = (string)typeof(Logger).GetField("_logFilePath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var folder = (string)typeof(Logger).GetField("_logFolderPath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             var path = Path.Combine(folder, "AOTListenerService.log");
             Directory.CreateDirectory(folder);
             File.WriteAllBytes(path, new byte[5 * 1024 * 1024 + 1]);

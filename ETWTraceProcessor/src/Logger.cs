@@ -7,27 +7,27 @@ namespace ETWTraceProcessor
 {
     public class Logger
     {
-        private static string _logFilePath = Path.Combine(
+        private static string _logFolderPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Obrotro",
             "Logs",
             "AOTListenerService");
 
-        private static string mLogFilePath;
+        private static string _logFilePath;
         private static bool _isVerboseLoggingEnabled = false;
 
-        private const string TraceListener = "IncidentLog";
+        private const string TraceListenerName = "IncidentLog";
 
         private const string LogFileName = "AOTListenerService.log";
 
         public static void Init(bool isVerboseLoggingEnabled = false)
         {
-            if (!Directory.Exists(_logFilePath))
+            if (!Directory.Exists(_logFolderPath))
             {
-                Directory.CreateDirectory(_logFilePath);
+                Directory.CreateDirectory(_logFolderPath);
             }
 
-            Trace.Listeners.Add(new TextWriterTraceListener(GetLogFilePath(), TraceListener));
+            Trace.Listeners.Add(new TextWriterTraceListener(GetLogFilePath(), TraceListenerName));
 
             _isVerboseLoggingEnabled = isVerboseLoggingEnabled;
             Logging.IncidentLog.Start();
@@ -60,7 +60,7 @@ namespace ETWTraceProcessor
         public static void Dispose()
         {
             Logging.IncidentLog.Stop();
-            while (Trace.Listeners[TraceListener] is TraceListener listener)
+            while (Trace.Listeners[TraceListenerName] is TraceListener listener)
             {
                 Trace.Listeners.Remove(listener);
                 listener.Close();
@@ -69,26 +69,26 @@ namespace ETWTraceProcessor
 
         private static string GetLogFilePath()
         {
-            if (string.IsNullOrEmpty(mLogFilePath))
+            if (string.IsNullOrEmpty(_logFilePath))
             {
-                mLogFilePath = Path.Combine(_logFilePath, LogFileName);
+                _logFilePath = Path.Combine(_logFolderPath, LogFileName);
 
-                var fileInfo = new FileInfo(mLogFilePath);
+                var fileInfo = new FileInfo(_logFilePath);
                 // If the file size exceeds 5MB (5 * 1024 * 1024 bytes), rename and create a new file
-                if (File.Exists(mLogFilePath) && fileInfo.Length > 5 * 1024 * 1024)
+                if (File.Exists(_logFilePath) && fileInfo.Length > 5 * 1024 * 1024)
                 {
                     // Delete existing old files
-                    var oldFiles = Directory.GetFiles(_logFilePath, "*.old");
+                    var oldFiles = Directory.GetFiles(_logFolderPath, "*.old");
                     foreach (var file in oldFiles)
                     {
                         File.Delete(file);
                     }
 
-                    File.Move(mLogFilePath, $"{mLogFilePath}.old");
+                    File.Move(_logFilePath, $"{_logFilePath}.old");
                 }
             }
 
-            return mLogFilePath;
+            return _logFilePath;
         }
     }
 }
