@@ -65,7 +65,7 @@ namespace ETWTraceProcessor
                     32,
                     1);
 
-                uint result = EtwNativeMethods.ControlTrace(0, SESSION_NAME, tempProperties.PropBuffer, (uint)EtwConstants.EVENT_TRACE_CONTROL_STOP);
+                uint result = EtwNativeMethods.ControlTrace(0, SESSION_NAME, tempProperties.PropBuffer, EtwConstants.EVENT_TRACE_CONTROL_STOP);
                 if (result == EtwConstants.ERROR_SUCCESS)
                 {
                     Logger.LogInfo("Stopped existing ETW session.");

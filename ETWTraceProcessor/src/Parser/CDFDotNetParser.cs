@@ -45,8 +45,7 @@ namespace ETWTraceProcessor.Parser
 
             try
             {
-                var evtTimeStamp = DateTime.FromFileTime(pEventRecord->EventHeader.TimeStamp);
-                decodedEvt.Time = evtTimeStamp.ToString("MM/dd/yyyy HH:mm:ss.fff");
+                decodedEvt.Time = DateTime.FromFileTime(pEventRecord->EventHeader.TimeStamp).ToString("MM/dd/yyyy HH:mm:ss.fff");
             }
             catch
             {

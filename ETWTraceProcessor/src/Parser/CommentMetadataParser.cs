@@ -7,27 +7,27 @@ namespace ETWTraceProcessor.Parser
         #region Member Variables
 
         /// <summary>
-        /// _pCurrent is the pointer of the current parsing position.
+        /// m_pCurrent is the pointer of the current parsing position.
         /// </summary>
         private char* m_pCurrent;
 
         /// <summary>
-        /// _pToken is the pointer to the start of the token currently being parsed.
+        /// m_pToken is the pointer to the start of the token currently being parsed.
         /// </summary>
         private char* m_pToken;
 
         /// <summary>
-        /// _atEqual indicates whether current position is at the Domain Specific Token Keyword Definitions.
+        /// m_atEqual indicates whether current position is at the Domain Specific Token Keyword Definitions.
         /// </summary>
         private bool m_atEqual;
 
         /// <summary>
-        /// _inQuote indicates whether current parsing position is inside a quoted string.
+        /// m_inQuote indicates whether current parsing position is inside a quoted string.
         /// </summary>
         private bool m_inQuote;
 
         /// <summary>
-        /// _atEqualWithComma indicates whether current parsing position is at a comma segregating two
+        /// m_atEqualWithComma indicates whether current parsing position is at a comma segregating two
         /// domain specific token keyword, defined in the schema.
         /// </summary>
         private bool m_atEqualWithComma;
